@@ -11,12 +11,12 @@ namespace KillExplorerGameLauncher
     class Program
     {
         public static string tempPath = Path.GetTempPath();
-        public static string assembPath = new System.Uri(Assembly.GetExecutingAssembly().CodeBase).AbsolutePath;
+        public static string assembPath = new System.Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
         /// <summary>
-        /// CodeBase is a URI, so spaces in the folder name come back as %20. Replacing them
-        /// restores a usable path for the batch script and the File.Exists check.
+        /// CodeBase is a URI; its LocalPath is unescaped, so spaces and other letters in the
+        /// folder name give a usable path for the batch script and the File.Exists check.
         /// </summary>
-        public static string gamePath = Path.GetDirectoryName(assembPath).Replace("%20", " ");
+        public static string gamePath = Path.GetDirectoryName(assembPath);
         public static string gameName = "Earthsiege 2";
         public static string gameBAT = "ES2.bat";
         public static string gameEXE = "ES.EXE";
@@ -38,11 +38,11 @@ namespace KillExplorerGameLauncher
             _batchScriptContent += "start  %WINDIR%\\explorer.exe" + line;
             _batchScriptContent += "exit";
             String _tempFilePath = tempPath+"\\"+gameBAT;                      
-            StreamWriter _writer = new StreamWriter(_tempFilePath);
 
            
             try
             {
+                StreamWriter _writer = new StreamWriter(_tempFilePath);
                 // Write the content to the file
                 _writer.WriteLine(_batchScriptContent);
 
@@ -50,7 +50,7 @@ namespace KillExplorerGameLauncher
                 _writer.Close();
             }
             // Catch any error
-            catch (System.ComponentModel.Win32Exception exec)
+            catch (Exception exec)
             {
                 String errMsg = "Error: " + exec.Message;
                 MessageBox.Show(errMsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -18,9 +18,9 @@ namespace KillExplorerGameLauncher.Tests
 
         // Runs Main on a thread of its own, since its Application.Exit() leaves a quit message on
         // the calling thread, and hands over the message box it shows; the box is closed after.
-        static void RunMain(Action<Form> whileOpen)
+        static void RunMain(Assembly program, Action<Form> whileOpen)
         {
-            Thread main = new Thread(() => launcher.EntryPoint.Invoke(null, new object[] { new string[0] }));
+            Thread main = new Thread(() => program.EntryPoint.Invoke(null, new object[] { new string[0] }));
             main.Start();
             Form box = null;
             for (int i = 0; i < 300 && box == null && main.IsAlive; i++)
@@ -48,7 +48,7 @@ namespace KillExplorerGameLauncher.Tests
             int logged = File.Exists(ErrLog) ? File.ReadAllLines(ErrLog).Length : 0;
             try
             {
-                RunMain(box =>
+                RunMain(launcher, box =>
                 {
                     Assert.Equal(new[] {
                         "@echo off",
@@ -71,11 +71,32 @@ namespace KillExplorerGameLauncher.Tests
         }
 
         [Fact]
+        public void Launch_FromFolderWithNonAsciiLetters_FindsTheGame()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "Jeux \u00e9t\u00e9");
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(gamePath, "Launcher.exe"), Path.Combine(folder, "Launcher.exe"), true);
+            File.WriteAllText(Path.Combine(folder, "ES.EXE"), "game");
+            try
+            {
+                RunMain(Assembly.LoadFile(Path.Combine(folder, "Launcher.exe")), box =>
+                {
+                    Assert.Equal("\"" + folder + "\\ES.EXE\"", File.ReadAllLines(script)[2]);
+                    Assert.Equal("Error", box.Text);
+                });
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void MissingGame_ShowsPanicAndAppendsToLog()
         {
             File.Delete(gameEXE);
             File.WriteAllText(ErrLog, "earlier run" + Environment.NewLine);
-            RunMain(box => Assert.Equal("Panic!", box.Text));
+            RunMain(launcher, box => Assert.Equal("Panic!", box.Text));
             string[] lines = File.ReadAllLines(ErrLog);
             Assert.Equal("earlier run", lines[0]);
             Assert.Equal(2, lines.Length);
