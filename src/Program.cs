@@ -131,14 +131,12 @@ namespace KillExplorerGameLauncher
         //对文件访问/写入的打开方法
         public static void OpenFile()
         {
-            string logPath = ErrLog;
-
             // An existing log is extended rather than replaced, so entries from earlier runs are
             // kept.
-            if (File.Exists(logPath))
-                fileStream = new FileStream(logPath, FileMode.Append, FileAccess.Write);    //创建流变量的实例
+            if (File.Exists(ErrLog))
+                fileStream = new FileStream(ErrLog, FileMode.Append, FileAccess.Write);    //创建流变量的实例
             else
-                fileStream = new FileStream(logPath, FileMode.Create, FileAccess.Write);    //创建流变量的实例
+                fileStream = new FileStream(ErrLog, FileMode.Create, FileAccess.Write);    //创建流变量的实例
 
             streamWriter = new StreamWriter(fileStream);    //创建写流对象
         }
